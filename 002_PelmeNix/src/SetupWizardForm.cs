@@ -24,7 +24,7 @@ namespace PelmeNix
 
         public SetupWizardForm()
         {
-            Text = "JalveNex — v1.0.2";
+            Text = "PelmeNix — v1.0.2";
             Size = new Size(540, 415);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
@@ -221,7 +221,7 @@ namespace PelmeNix
                 _installBtn.Enabled = true;
                 _cancelBtn.Enabled = true;
                 _statusLabel.Text = "Installation failed.";
-                MessageBox.Show(this, "Setup could not complete: " + ex.Message, "JalveNex", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(this, "Setup could not complete: " + ex.Message, "PelmeNix", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
     }
