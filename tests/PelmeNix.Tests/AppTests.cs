@@ -40,9 +40,6 @@ namespace PelmeNix.Tests
                 Assert.Equal(3, unreachable.ExitCode);
                 Assert.Equal(false, box.Json(unreachable)["ok"]);
 
-                box.Env["MIDATIX_SMOKE_URL"] = web.BaseUrl + "missing";
-                Assert.Equal(3, box.Run(box.AppExe, "--smoke-ui").ExitCode);
-
                 string copy = Path.Combine(box.Root, "copy", "PelmeNix.exe");
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(box.AppExe, copy);

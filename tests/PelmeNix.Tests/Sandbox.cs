@@ -31,6 +31,8 @@ namespace PelmeNix.Tests
         {
             Directory.CreateDirectory(Home);
             Env["HOME"] = Home;
+            // Downloaded installers land in the sandbox too.
+            Env["TMPDIR"] = Root;
             Env["MIDATIX_TEST_LOCALAPPDATA"] = Path.Combine(Root, "local");
             // Nothing reaches the real release API unless a test serves one.
             Env["MIDATIX_UPDATE_API_URL"] = "http://127.0.0.1:9/none";
