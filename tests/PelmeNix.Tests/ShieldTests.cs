@@ -33,6 +33,12 @@ namespace PelmeNix.Tests
 
                 File.Delete(Path.Combine(box.InstallDir, "install.seal"));
                 Assert.Equal("SEAL_MISSING", box.Json(box.Run(box.AppExe, "--verify-shield"))["code"]);
+
+                // The same folder, reached through a symbolic link, is refused before any seal.
+                string local = box.Env["MIDATIX_TEST_LOCALAPPDATA"];
+                Directory.Move(local, local + ".real");
+                Assert.Equal(0, box.Run("ln", "-s \"" + local + ".real\" \"" + local + "\"").ExitCode);
+                Assert.Equal("REPARSE_POINT", box.Json(box.Run(box.AppExe, "--verify-shield"))["code"]);
             }
         }
 
