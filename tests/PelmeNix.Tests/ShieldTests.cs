@@ -31,6 +31,7 @@ namespace PelmeNix.Tests
                 File.AppendAllText(box.AppExe, "changed");
                 Assert.Equal("SEAL_MISMATCH", box.Json(box.Run(box.AppExe, "--verify-shield"))["code"]);
 
+                File.SetAttributes(Path.Combine(box.InstallDir, "install.seal"), FileAttributes.Normal);
                 File.Delete(Path.Combine(box.InstallDir, "install.seal"));
                 Assert.Equal("SEAL_MISSING", box.Json(box.Run(box.AppExe, "--verify-shield"))["code"]);
 
