@@ -31,19 +31,17 @@ namespace PelmeNix.Tests
                 box.Env["MIDATIX_SMOKE_URL"] = web.BaseUrl;
                 var ok = box.Run(box.AppExe, "--smoke-ui");
                 Assert.Equal(0, ok.ExitCode);
-                Assert.Equal(true, box.Json(ok)["ok"]);
-                Assert.Equal("Smoke & Mirrors", box.Json(ok)["title"]);
-                Assert.Equal(web.BaseUrl, box.Json(ok)["finalUrl"]);
+                var json = box.Json(ok);
+                Assert.Equal(true, json["ok"]);
+                Assert.Equal("Smoke & Mirrors", json["title"]);
+                Assert.Equal(web.BaseUrl, json["finalUrl"]);
 
                 box.Env["MIDATIX_SMOKE_URL"] = "http://127.0.0.1:" + LocalWeb.FreePort() + "/";
                 var unreachable = box.Run(box.AppExe, "--smoke-ui");
                 Assert.Equal(3, unreachable.ExitCode);
                 Assert.Equal(false, box.Json(unreachable)["ok"]);
 
-                string copy = Path.Combine(box.Root, "copy", "PelmeNix.exe");
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(box.AppExe, copy);
-                var copied = box.Run(copy, "--smoke-ui");
+                var copied = box.Run(box.CopyApp(), "--smoke-ui");
                 Assert.Equal(77, copied.ExitCode);
                 Assert.Equal("PATH_MISMATCH", box.Json(copied)["code"]);
             }

@@ -49,6 +49,21 @@ namespace PelmeNix.Tests
             Assert.True(result.ExitCode == 0, result.StdErr);
         }
 
+        /// <summary>A copy of the installed app outside its folder, as a user might make one.</summary>
+        public string CopyApp()
+        {
+            string copy = Path.Combine(Root, "copy", "PelmeNix.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(AppExe, copy);
+            return copy;
+        }
+
+        /// <summary>Setup probes for the WebView2 runtime unless told to skip it.</summary>
+        public void RegisterWebView2Runtime()
+        {
+            Assert.Equal(0, Run(Path.Combine(RepoRoot, "stubs", "register-webview2-runtime"), "").ExitCode);
+        }
+
         /// <summary>Runs a .NET program under Mono, or another program as it is.</summary>
         public RunResult Run(string program, string args, int timeoutMs = 60000)
         {

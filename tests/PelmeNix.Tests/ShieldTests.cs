@@ -14,14 +14,12 @@ namespace PelmeNix.Tests
                 Assert.True(File.Exists(Path.Combine(box.InstallDir, "install.seal")));
                 var ok = box.Run(box.AppExe, "--verify-shield");
                 Assert.Equal(0, ok.ExitCode);
-                Assert.Equal(true, box.Json(ok)["valid"]);
-                Assert.Equal(box.InstallDir, box.Json(ok)["canonicalInstallDir"]);
+                var json = box.Json(ok);
+                Assert.Equal(true, json["valid"]);
+                Assert.Equal(box.InstallDir, json["canonicalInstallDir"]);
 
                 // A copy elsewhere is refused before its seal is even looked at.
-                string copy = Path.Combine(box.Root, "copy");
-                Directory.CreateDirectory(copy);
-                File.Copy(box.AppExe, Path.Combine(copy, "PelmeNix.exe"));
-                var copied = box.Run(Path.Combine(copy, "PelmeNix.exe"), "--verify-shield");
+                var copied = box.Run(box.CopyApp(), "--verify-shield");
                 Assert.Equal(77, copied.ExitCode);
                 Assert.Equal("PATH_MISMATCH", box.Json(copied)["code"]);
 
@@ -49,10 +47,7 @@ namespace PelmeNix.Tests
             using (var box = new Sandbox())
             {
                 box.Install();
-                string copy = Path.Combine(box.Root, "copy");
-                Directory.CreateDirectory(copy);
-                File.Copy(box.AppExe, Path.Combine(copy, "PelmeNix.exe"));
-                using (var app = box.Start(Path.Combine(copy, "PelmeNix.exe"), ""))
+                using (var app = box.Start(box.CopyApp(), ""))
                 {
                     box.WaitForWindow("Folder Cloning Shield$");
                     box.Click(box.WaitForWindow("^OK$"));

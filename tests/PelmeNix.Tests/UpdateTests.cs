@@ -33,10 +33,11 @@ namespace PelmeNix.Tests
                 web.Put("/release", Release(web, "1.0.10", Sha256(installer), false));
                 var newer = box.Run(box.AppExe, "--check-update-json");
                 Assert.Equal(0, newer.ExitCode);
-                Assert.Equal(true, box.Json(newer)["updateAvailable"]);
-                Assert.Equal("1.0.10", box.Json(newer)["remoteVersion"]);
-                Assert.Equal(Sha256(installer), box.Json(newer)["installerSha256"]);
-                Assert.Null(box.Json(newer)["verifiedInstallerPath"]);
+                var json = box.Json(newer);
+                Assert.Equal(true, json["updateAvailable"]);
+                Assert.Equal("1.0.10", json["remoteVersion"]);
+                Assert.Equal(Sha256(installer), json["installerSha256"]);
+                Assert.Null(json["verifiedInstallerPath"]);
 
                 var downloaded = box.Run(box.AppExe, "--check-update-json --download");
                 Assert.Equal(0, downloaded.ExitCode);
@@ -70,7 +71,7 @@ namespace PelmeNix.Tests
             {
                 box.Install();
                 // The installer started by the update probes for the WebView2 runtime.
-                Assert.Equal(0, box.Run(Path.Combine(Sandbox.RepoRoot, "stubs", "register-webview2-runtime"), "").ExitCode);
+                box.RegisterWebView2Runtime();
                 byte[] installer = File.ReadAllBytes(Sandbox.SetupExe);
                 web.Pages["/setup.exe"] = () => installer;
                 // The relaunched app finds itself current, so it stays open.

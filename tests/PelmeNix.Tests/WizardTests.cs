@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace PelmeNix.Tests
@@ -11,7 +10,7 @@ namespace PelmeNix.Tests
             using (var box = new Sandbox())
             {
                 // The wizard always probes for the WebView2 runtime.
-                Assert.Equal(0, box.Run(Path.Combine(Sandbox.RepoRoot, "stubs", "register-webview2-runtime"), "").ExitCode);
+                box.RegisterWebView2Runtime();
                 using (var setup = box.Start(Sandbox.SetupExe, ""))
                 {
                     box.WaitForWindow("^" + box.InstallDir + "$");
