@@ -231,7 +231,7 @@ namespace PelmeNix
                         string path = proc.MainModule?.FileName;
                         // A process whose path comes back empty is stopped too. One whose path
                         // cannot be read throws and is left running.
-                        if (string.IsNullOrEmpty(path) || path.StartsWith(installDir, StringComparison.OrdinalIgnoreCase))
+                        if (string.IsNullOrEmpty(path) || path.StartsWith(installDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         {
                             // A graceful close gets 3500 ms before a forced kill, and the kill
                             // gets a further 3000 ms.
