@@ -21,7 +21,7 @@ namespace PelmeNix.Tests
     {
         public static readonly string RepoRoot = Path.GetFullPath(typeof(Sandbox).Assembly
             .GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "RepoRoot").Value);
-        public static readonly string SetupExe = Path.Combine(RepoRoot, "002_PelmeNix", "bin",
+        public static readonly string SetupExe = Path.Combine(RepoRoot, "PelmeNixSetup", "bin",
             typeof(Sandbox).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>().Configuration, "net48", "PelmeNixSetup.exe");
 
         public readonly string Root = Path.Combine(Path.GetTempPath(), "pelmenix-test-" + Guid.NewGuid().ToString("N"));
