@@ -265,7 +265,7 @@ namespace PelmeNix
             {
                 // Passing false makes a missing key a no-op. Other errors are swallowed so the
                 // remaining cleanup still runs.
-                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\PelmeNix", false);
+                Registry.CurrentUser.DeleteSubKeyTree(AppConstants.UninstallRegistryKeyPath, false);
             }
             catch
             {

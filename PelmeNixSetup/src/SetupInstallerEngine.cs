@@ -127,7 +127,7 @@ namespace PelmeNix
             // Any previous seal is removed before extraction, so an interrupted upgrade leaves no
             // seal over a mixed set of files. Attributes are reset first because File.Delete fails
             // on read-only files.
-            string oldSealPath = Path.Combine(installDir, "install.seal");
+            string oldSealPath = Path.Combine(installDir, AppConstants.SealFileName);
             if (File.Exists(oldSealPath))
             {
                 File.SetAttributes(oldSealPath, FileAttributes.Normal);
@@ -255,13 +255,12 @@ namespace PelmeNix
         {
             // Written under the current user's hive, so no elevation is needed and the entry shows
             // only for this user.
-            const string subKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\PelmeNix";
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(subKey))
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AppConstants.UninstallRegistryKeyPath))
             {
                 if (key == null) return;
-                key.SetValue("DisplayName", "PelmeNix", RegistryValueKind.String);
-                key.SetValue("DisplayVersion", "1.0.2", RegistryValueKind.String);
-                key.SetValue("Publisher", "Midatix POS", RegistryValueKind.String);
+                key.SetValue("DisplayName", AppConstants.AppName, RegistryValueKind.String);
+                key.SetValue("DisplayVersion", AppConstants.AppVersion, RegistryValueKind.String);
+                key.SetValue("Publisher", AppConstants.PublisherName, RegistryValueKind.String);
                 key.SetValue("DisplayIcon", installedExe, RegistryValueKind.String);
                 key.SetValue("InstallLocation", installDir, RegistryValueKind.String);
                 // The executable path is quoted so an install folder containing spaces still
