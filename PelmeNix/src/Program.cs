@@ -176,7 +176,7 @@ namespace PelmeNix
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            // 1. Anti-cloning shield verification
+            // Anti-cloning shield verification
             var verifyResultProd = AntiCloneShield.VerifyCurrentProcess(Application.ExecutablePath);
             // The folder check runs before the single-instance lock, so a copied executable is
             // refused even when the installed copy is not running.
@@ -193,7 +193,7 @@ namespace PelmeNix
                 return AppConstants.CloneBlockedExitCode;
             }
 
-            // 2. Single-Instance Mutex Lock
+            // Single-Instance Mutex Lock
             string canonicalDir = verifyResultProd.CanonicalInstallDir;
             string hash = AntiCloneShield.ComputeStringSha256(canonicalDir);
             // The mutex name is tied to the install folder, so a copy in another folder gets a
@@ -213,7 +213,7 @@ namespace PelmeNix
                         return 0;
                     }
 
-                    // 3. Start Native Main Application Window
+                    // Start Native Main Application Window
                     Application.Run(new MainForm());
                 }
                 finally
