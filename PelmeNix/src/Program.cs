@@ -205,21 +205,14 @@ namespace PelmeNix
             // sees true, and every later one exits while the first still holds the name.
             using (var mutex = new Mutex(true, mutexName, out bool createdNew))
             {
-                try
+                if (!createdNew)
                 {
-                    if (!createdNew)
-                    {
-                        MessageBox.Show("PelmeNix is already running.", "PelmeNix", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                        return 0;
-                    }
+                    MessageBox.Show("PelmeNix is already running.", "PelmeNix", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return 0;
+                }
 
-                    // Start Native Main Application Window
-                    Application.Run(new MainForm());
-                }
-                finally
-                {
-                    if (mutex != null) mutex.Dispose();
-                }
+                // Start Native Main Application Window
+                Application.Run(new MainForm());
             }
 
             return 0;
