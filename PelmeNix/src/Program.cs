@@ -26,8 +26,7 @@ namespace PelmeNix
             if (HasArg(commandLineArgs, "--verify-shield"))
             {
                 var verifyResult = AntiCloneShield.VerifyCurrentProcess(Application.ExecutablePath);
-                var verifySerializer = new JavaScriptSerializer();
-                Console.WriteLine(verifySerializer.Serialize(new Dictionary<string, object>
+                Console.WriteLine(new JavaScriptSerializer().Serialize(new Dictionary<string, object>
                 {
                     ["valid"] = verifyResult.IsValid,
                     ["code"] = verifyResult.Code,
@@ -61,8 +60,7 @@ namespace PelmeNix
                             .GetResult();
                     }
 
-                    var updateSerializer = new JavaScriptSerializer();
-                    Console.WriteLine(updateSerializer.Serialize(new Dictionary<string, object>
+                    Console.WriteLine(new JavaScriptSerializer().Serialize(new Dictionary<string, object>
                     {
                         ["ok"] = true,
                         ["currentVersion"] = AppConstants.AppVersion,
@@ -83,8 +81,7 @@ namespace PelmeNix
                 }
                 catch (Exception updateEx)
                 {
-                    var updateErrSerializer = new JavaScriptSerializer();
-                    Console.WriteLine(updateErrSerializer.Serialize(new Dictionary<string, object>
+                    Console.WriteLine(new JavaScriptSerializer().Serialize(new Dictionary<string, object>
                     {
                         ["ok"] = false,
                         ["error"] = updateEx.Message
